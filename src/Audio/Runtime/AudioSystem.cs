@@ -32,6 +32,20 @@ namespace Brivatia
         public const string kMotionBusName = "Wwise_Motion";
         static List<IAudioSystemListener> audioSystemListeners = new List<IAudioSystemListener>();
 
+        /// <summary>
+        /// Listeners hear the enable in priority order, highest first, and the disable in reverse order
+        /// </summary>
+        public static void AddAudioSystemListener(IAudioSystemListener listener)
+        {
+            int index = audioSystemListeners.FindIndex(other => other.priority < listener.priority);
+            audioSystemListeners.Insert(index < 0 ? audioSystemListeners.Count : index, listener);
+        }
+
+        public static void RemoveAudioSystemListener(IAudioSystemListener listener)
+        {
+            audioSystemListeners.Remove(listener);
+        }
+
         public static event Action enableCompleted;
         public static event Action disableStarted;
 

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Collections.Extensions;
 using System.IO;
 using System.Xml;
 using UnityEngine;

@@ -61,7 +61,7 @@ namespace Brivatia
 			finished = null;
 			OnAboutToRelease();
 			soundAsset = null;
-			audioObjectHandle.Invalidate();
+			audioObjectHandle = AudioObjectHandle.Invalid;
 		}
 
 		protected virtual void OnAboutToRelease()
@@ -104,10 +104,5 @@ namespace Brivatia
 			instance.Prepare(data, audioObjectHandle);
 			return instance;
 		}
-	}
-
-	public interface ISoundInstanceCreator
-	{
-		public ISoundInstance CreateInstance(SoundAsset asset, AudioObjectHandle audioObjectHandle);
 	}
 }
