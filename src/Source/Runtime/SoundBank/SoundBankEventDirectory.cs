@@ -55,6 +55,7 @@ namespace Brivatia
             string soundBankInfoXmlPath = Path.Combine(AkBasePathGetter.GetPlatformBasePath(), "snbk.info");
 
             eventIdsToBankIds.Clear();
+            bankIdsToEventIds.Clear();
 
             // no snbk.info file implies that it was a non-generate-soundbanks source control.
             if (File.Exists(soundBankInfoXmlPath))
