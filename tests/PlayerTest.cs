@@ -19,6 +19,7 @@ namespace Brivatia.Tests
         protected PlayerTest(bool start = true)
         {
             Application.logMessageReceived += OnLog;
+            AkSoundEngine.eventLog.Clear();
             if (start)
             {
                 Player.Start();
