@@ -28,10 +28,7 @@ public class AkEventCallbackInfo : AkCallbackInfo
     public uint eventID;
 }
 
-public class AkChannelConfig
-{
-    public uint uNumChannels = 2;
-}
+public class AkChannelConfig { }
 
 public class AkOutputSettings : IDisposable
 {
@@ -233,29 +230,26 @@ public static class AkSoundEngine
         return gameObjects.Remove(gameObjectId) ? AKRESULT.AK_Success : AKRESULT.AK_Fail;
     }
 
-    public static AKRESULT SetObjectPosition(GameObject gameObject, Vector3 position, Vector3 forward, Vector3 up)
+    // applies a change to what the engine holds for a registered game object
+    static AKRESULT Change(GameObject gameObject, Action<AkGameObjectState> change)
     {
         var state = Find(gameObject);
         if (state == null)
         {
             return AKRESULT.AK_InvalidParameter;
         }
-        state.position = position;
-        state.forward = forward;
-        state.up = up;
+        change(state);
         return AKRESULT.AK_Success;
+    }
+
+    public static AKRESULT SetObjectPosition(GameObject gameObject, Vector3 position, Vector3 forward, Vector3 up)
+    {
+        return Change(gameObject, state => (state.position, state.forward, state.up) = (position, forward, up));
     }
 
     public static AKRESULT SetMultiplePositions(GameObject gameObject, AkPositionArray positions, ushort count, AkMultiPositionType type)
     {
-        var state = Find(gameObject);
-        if (state == null)
-        {
-            return AKRESULT.AK_InvalidParameter;
-        }
-        state.multiplePositions = positions.positions.Take(count).ToList();
-        state.multiPositionType = type;
-        return AKRESULT.AK_Success;
+        return Change(gameObject, state => (state.multiplePositions, state.multiPositionType) = (positions.positions.Take(count).ToList(), type));
     }
 
     public static AKRESULT AddDefaultListener(GameObject listener)
@@ -274,23 +268,25 @@ public static class AkSoundEngine
         return Find(emitter)?.listeners ?? defaultListeners;
     }
 
+    // an emitter's own set of listeners starts from the default listeners
     static AKRESULT ChangeListeners(GameObject emitter, GameObject listener, bool add)
     {
-        var state = Find(emitter);
-        if (state == null || Find(listener) == null)
+        if (Find(listener) == null)
         {
             return AKRESULT.AK_InvalidParameter;
         }
-        state.listeners = state.listeners ?? new HashSet<ulong>(defaultListeners);
-        if (add)
+        return Change(emitter, state =>
         {
-            state.listeners.Add(GetAkGameObjectID(listener));
-        }
-        else
-        {
-            state.listeners.Remove(GetAkGameObjectID(listener));
-        }
-        return AKRESULT.AK_Success;
+            state.listeners = state.listeners ?? new HashSet<ulong>(defaultListeners);
+            if (add)
+            {
+                state.listeners.Add(GetAkGameObjectID(listener));
+            }
+            else
+            {
+                state.listeners.Remove(GetAkGameObjectID(listener));
+            }
+        });
     }
 
     public static AKRESULT AddListener(GameObject emitter, GameObject listener) { return ChangeListeners(emitter, listener, true); }
@@ -318,24 +314,12 @@ public static class AkSoundEngine
 
     public static AKRESULT SetGameObjectInRoom(GameObject gameObject, ulong roomId)
     {
-        var state = Find(gameObject);
-        if (state == null)
-        {
-            return AKRESULT.AK_InvalidParameter;
-        }
-        state.room = roomId;
-        return AKRESULT.AK_Success;
+        return Change(gameObject, state => state.room = roomId);
     }
 
     public static AKRESULT SetObjectObstructionAndOcclusion(GameObject emitter, GameObject listener, float obstruction, float occlusion)
     {
-        var state = Find(emitter);
-        if (state == null)
-        {
-            return AKRESULT.AK_InvalidParameter;
-        }
-        state.obstructionAndOcclusion[GetAkGameObjectID(listener)] = (obstruction, occlusion);
-        return AKRESULT.AK_Success;
+        return Change(emitter, state => state.obstructionAndOcclusion[GetAkGameObjectID(listener)] = (obstruction, occlusion));
     }
 
     // a posted event plays for one audio frame: the next RenderAudio ends it
