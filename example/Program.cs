@@ -14,8 +14,8 @@ AkSoundEngine.devices.Add(new AkDeviceDescription { idDevice = 2, deviceName = "
 
 Player.Start();
 Print("Player started");
-Console.WriteLine($"Audio System up: {AudioSystem.isEnabled}, managers: {AudioObjectManager.instance.name}, {AudioListenerManager.instance.name}, "
-    + $"{AudioDataManager.instance.name}, {SoundManager.instance.name}, {AudioPropagationManager.instance.name}");
+var managers = new MonoBehaviour[] { AudioObjectManager.instance, AudioListenerManager.instance, AudioDataManager.instance, SoundManager.instance, AudioPropagationManager.instance };
+Console.WriteLine($"Audio System up: {AudioSystem.isEnabled}; managers on {managers[0].gameObject.name}: {string.Join(", ", managers.Select(m => m.GetType().Name))}");
 
 var devices = AudioSystem.deviceEnumerator;
 Console.WriteLine("Devices: " + string.Join(", ", devices.enumeratedDevices.Select(d => $"{d.name} (id {d.deviceId}, default {d.isDefaultDevice}, spatial {d.supportsSpatialAudio})")));
