@@ -16,14 +16,11 @@ namespace Brivatia.Tests
 
         static T Listener<T>(string name, AudioListenerAsset asset, System.Action<T> setup = null) where T : AudioListenerBase
         {
-            T listener = null;
-            Build(name, Vector3.zero, go =>
+            return Build<T>(name, listener =>
             {
-                listener = go.AddComponent<T>();
                 listener.audioListenerAsset = asset;
                 setup?.Invoke(listener);
             });
-            return listener;
         }
 
         [Fact]

@@ -15,9 +15,7 @@ namespace Brivatia.Tests
 
         static SoundPlayer SoundPlayer(SoundAsset sound)
         {
-            SoundPlayer player = null;
-            Build("Player", Vector3.zero, go => (player = go.AddComponent<SoundPlayer>()).sound = sound);
-            return player;
+            return Build<SoundPlayer>("Player", player => player.sound = sound);
         }
 
         [Fact]

@@ -47,6 +47,14 @@ namespace Brivatia.Tests
             return go;
         }
 
+        // builds an object at the origin with one component, set up before the object is enabled
+        protected static T Build<T>(string name, Action<T> setup) where T : Component
+        {
+            T component = null;
+            Build(name, Vector3.zero, go => setup(component = go.AddComponent<T>()));
+            return component;
+        }
+
         protected static void Frames(int count, float deltaTime = 0.1f)
         {
             for (int i = 0; i < count; ++i)

@@ -10,9 +10,7 @@ namespace Brivatia.Tests
     {
         static SoundBankLoader Loader(SoundBankAsset asset)
         {
-            SoundBankLoader loader = null;
-            Build("Loader", Vector3.zero, go => (loader = go.AddComponent<SoundBankLoader>()).soundBankAsset = asset);
-            return loader;
+            return Build<SoundBankLoader>("Loader", loader => loader.soundBankAsset = asset);
         }
 
         [Fact]
