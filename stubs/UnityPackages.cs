@@ -11,7 +11,7 @@ namespace Unity.Burst
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp, Persistent }
+    public enum Allocator { Persistent }
     public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
 
     public class ReadOnlyAttribute : Attribute { }

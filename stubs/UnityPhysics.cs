@@ -13,12 +13,11 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center;
         public Vector3 size = new Vector3(1, 1, 1);
 
         internal override float? Raycast(Vector3 from, Vector3 direction, float maxDistance)
         {
-            var low = transform.position + center - size * 0.5f;
+            var low = transform.position - size * 0.5f;
             float[] origin = { from.x, from.y, from.z }, step = { direction.x, direction.y, direction.z };
             float[] min = { low.x, low.y, low.z }, extent = { size.x, size.y, size.z };
             float near = 0, far = maxDistance;
@@ -49,7 +48,6 @@ namespace UnityEngine
         public Vector3 direction;
         public float distance;
         public int layerMask;
-        public int maxHits;
 
         public RaycastCommand(Vector3 from, Vector3 direction, float distance, int layerMask, int maxHits)
         {
@@ -57,7 +55,6 @@ namespace UnityEngine
             this.direction = direction;
             this.distance = distance;
             this.layerMask = layerMask;
-            this.maxHits = maxHits;
         }
 
         // casts each command against the enabled colliders of active objects in its layer mask; runs at once

@@ -22,12 +22,6 @@ public enum AkPanningRule { AkPanningRule_Speakers, AkPanningRule_Headphones }
 
 public class AkCallbackInfo { }
 
-public class AkEventCallbackInfo : AkCallbackInfo
-{
-    public uint playingID;
-    public uint eventID;
-}
-
 public class AkChannelConfig { }
 
 public class AkOutputSettings : IDisposable
@@ -88,7 +82,7 @@ public static class AkRoom
 public class AkGameObjectState
 {
     public string name;
-    public Vector3 position, forward, up;
+    public Vector3 position, forward;
     public List<Vector3> multiplePositions = new List<Vector3>();
     public AkMultiPositionType multiPositionType;
     public HashSet<ulong> listeners; // null while the object hears the default listeners
@@ -100,7 +94,6 @@ public class AkPlayingEvent
 {
     public uint playingId;
     public string eventName;
-    public ulong gameObjectId;
     public AkCallbackManager.EventCallback callback;
     public object cookie;
 }
@@ -115,7 +108,7 @@ public static class AkSoundEngine
         new AkDeviceDescription { idDevice = 1, deviceName = "Default Output", deviceStateMask = AkAudioDeviceState.AkDeviceState_Active, isDefaultDevice = true, supportsSpatialAudio = true },
     };
 
-    public static bool initialised { get; private set; }
+    static bool s_initialised;
     public static bool suspended { get; private set; }
     public static readonly List<string> outputs = new List<string>();
     public static AkOutputSettings mainOutput { get; private set; }
@@ -130,18 +123,18 @@ public static class AkSoundEngine
 
     internal static void Init()
     {
-        initialised = true;
+        s_initialised = true;
         suspended = false;
         var defaultDevice = devices.First(device => device.isDefaultDevice);
         mainOutput = new AkOutputSettings("System") { idDevice = defaultDevice.idDevice };
         outputs.Add(mainOutput.shareSetName);
     }
 
-    public static bool IsInitialized() { return initialised; }
+    public static bool IsInitialized() { return s_initialised; }
 
     public static void Term()
     {
-        initialised = false;
+        s_initialised = false;
         outputs.Clear();
         gameObjects.Clear();
         defaultListeners.Clear();
@@ -155,7 +148,7 @@ public static class AkSoundEngine
 
     public static AKRESULT AddOutput(AkOutputSettings settings)
     {
-        if (!initialised)
+        if (!s_initialised)
         {
             return AKRESULT.AK_Fail;
         }
@@ -183,7 +176,7 @@ public static class AkSoundEngine
     public static AKRESULT ReplaceOutput(AkOutputSettings settings, ulong outputDeviceId, out ulong newOutputDeviceId)
     {
         newOutputDeviceId = 0;
-        if (!initialised || !devices.Any(device => device.idDevice == settings.idDevice && device.deviceStateMask.HasFlag(AkAudioDeviceState.AkDeviceState_Active)))
+        if (!s_initialised || !devices.Any(device => device.idDevice == settings.idDevice && device.deviceStateMask.HasFlag(AkAudioDeviceState.AkDeviceState_Active)))
         {
             return AKRESULT.AK_InvalidParameter;
         }
@@ -216,7 +209,7 @@ public static class AkSoundEngine
 
     public static AKRESULT RegisterGameObjInternal_WithName(GameObject gameObject, string name)
     {
-        if (!initialised || !gameObject)
+        if (!s_initialised || !gameObject)
         {
             return AKRESULT.AK_Fail;
         }
@@ -244,7 +237,7 @@ public static class AkSoundEngine
 
     public static AKRESULT SetObjectPosition(GameObject gameObject, Vector3 position, Vector3 forward, Vector3 up)
     {
-        return Change(gameObject, state => (state.position, state.forward, state.up) = (position, forward, up));
+        return Change(gameObject, state => (state.position, state.forward) = (position, forward));
     }
 
     public static AKRESULT SetMultiplePositions(GameObject gameObject, AkPositionArray positions, ushort count, AkMultiPositionType type)
@@ -333,7 +326,6 @@ public static class AkSoundEngine
         {
             playingId = ++s_lastPlayingId,
             eventName = eventName,
-            gameObjectId = GetAkGameObjectID(gameObject),
             callback = (flags & (uint)AkCallbackType.AK_EndOfEvent) != 0 ? callback : null,
             cookie = cookie,
         };
@@ -349,8 +341,7 @@ public static class AkSoundEngine
             eventLog.Add($"ended {playingEvent.eventName}");
             if (playingEvent.callback != null)
             {
-                var info = new AkEventCallbackInfo { playingID = playingId, eventID = GetIDFromString(playingEvent.eventName) };
-                AkCallbackManager.Enqueue(playingId, () => playingEvent.callback(playingEvent.cookie, AkCallbackType.AK_EndOfEvent, info));
+                AkCallbackManager.Enqueue(playingId, () => playingEvent.callback(playingEvent.cookie, AkCallbackType.AK_EndOfEvent, new AkCallbackInfo()));
             }
         }
     }
@@ -382,7 +373,7 @@ public static class AkSoundEngine
 
     public static AKRESULT RenderAudio()
     {
-        if (initialised && !suspended)
+        if (s_initialised && !suspended)
         {
             StopAll();
         }
@@ -453,14 +444,15 @@ public static class AkCallbackManager
 
 public static class AkBasePathGetter
 {
-    public delegate string GetPlatformNameDelegate();
+    public delegate void GetCustomPlatformNameDelegate(ref string platformName);
 
-    // Wwise's hook for a project's own platform names
-    public static GetPlatformNameDelegate GetCustomPlatformName;
+    // Wwise's hook for a project's own platform names: it may replace the default name
+    public static GetCustomPlatformNameDelegate GetCustomPlatformName;
 
     public static string GetPlatformBasePath()
     {
-        var platformName = GetCustomPlatformName != null ? GetCustomPlatformName() : Application.platform.ToString();
+        var platformName = Application.platform.ToString();
+        GetCustomPlatformName?.Invoke(ref platformName);
         return Path.Combine(Application.streamingAssetsPath, "Audio", "GeneratedSoundBanks", platformName);
     }
 }

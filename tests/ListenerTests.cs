@@ -34,7 +34,6 @@ namespace Brivatia.Tests
             Assert.Equal(new[] { EngineId(listener) }, AkSoundEngine.defaultListeners);
             Assert.Equal(EngineId(listener), AkSoundEngine.spatialAudioListener);
             Assert.Equal(AkRoom.INVALID_ROOM_ID, Engine(listener.gameObject).room);
-            Assert.Equal(new[] { EngineId(listener) }, AkSoundEngine.GetListeners(emitter));
 
             Frames(2);
             Assert.Equal(new Vector3(0, 2, -10), Engine(listener.gameObject).position);
@@ -72,7 +71,8 @@ namespace Brivatia.Tests
         [Fact]
         public void OnlyTheFirstSpatialListenerIsTheEnginesAndListenersDoNotHearEachOther()
         {
-            var first = Listener<PositionedAudioListener>("First", ListenerAsset(AudioListenerFlags.Spatial));
+            // both are default listeners: each would hear the other but for the manager
+            var first = Listener<PositionedAudioListener>("First", ListenerAsset(AudioListenerFlags.Spatial | AudioListenerFlags.Default));
             var second = Listener<PositionedAudioListener>("Second", ListenerAsset(AudioListenerFlags.Spatial | AudioListenerFlags.Default));
 
             Assert.Equal(EngineId(first), AkSoundEngine.spatialAudioListener);

@@ -11,7 +11,7 @@ namespace Brivatia.Tests
 
         public OcclusionTests()
         {
-            listener = Build("Listener", new Vector3(0, 0, -10), go => go.AddComponent<PositionedAudioListener>().audioListenerAsset = ListenerAsset(AudioListenerFlags.Default));
+            listener = DefaultListener(new Vector3(0, 0, -10));
             emitter = Build("Emitter", Vector3.zero, go => go.AddComponent<SoundPlayer>().sound = SoundAssetUtils.CreateDynamicSoundAsset(Event("Play_Footstep")));
         }
 
@@ -78,9 +78,19 @@ namespace Brivatia.Tests
         [Fact]
         public void CollidersOutsideTheLayerMaskAreNotHit()
         {
-            Wall(layer: 2);
-            Frames(3);
-            AssertHeard((-1, -1), Heard());
+            var settings = BrivatiaAudioSettings.instance;
+            var mask = settings.propagationRaycastLayerMask;
+            settings.propagationRaycastLayerMask = ~(1 << 5);
+            try
+            {
+                Wall(layer: 5);
+                Frames(3);
+                AssertHeard((-1, -1), Heard());
+            }
+            finally
+            {
+                settings.propagationRaycastLayerMask = mask;
+            }
         }
 
         [Fact]

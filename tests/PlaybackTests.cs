@@ -21,7 +21,7 @@ namespace Brivatia.Tests
         [Fact]
         public void ASoundEventPlaysFinishesAndIsReleased()
         {
-            Build("Listener", Vector3.zero, go => go.AddComponent<PositionedAudioListener>().audioListenerAsset = ListenerAsset(AudioListenerFlags.Default));
+            DefaultListener(Vector3.zero);
             LoadMainBank();
             var player = SoundPlayer(SoundAssetUtils.CreateDynamicSoundAsset(Event("Play_Footstep")));
             var sound = player.playingSound;
@@ -49,6 +49,7 @@ namespace Brivatia.Tests
         [Fact]
         public void ASoundWaitsForItsBankThenPlays()
         {
+            DefaultListener(Vector3.zero);
             var player = SoundPlayer(SoundAssetUtils.CreateDynamicSoundAsset(Event("Play_Footstep")));
             Assert.DoesNotContain(AkSoundEngine.eventLog, entry => entry.Contains("Play_Footstep"));
 
@@ -60,6 +61,7 @@ namespace Brivatia.Tests
         [Fact]
         public void ALoopPlaysUntilItsStopEventEnds()
         {
+            DefaultListener(Vector3.zero);
             LoadMainBank();
             var player = SoundPlayer(SoundAssetUtils.CreateDynamicSoundAsset(Event("Play_Ambience_Loop"), Event("Stop_Ambience_Loop")));
             var loop = player.playingSound;
@@ -79,6 +81,7 @@ namespace Brivatia.Tests
         [Fact]
         public void ShutdownReleasesWaitingSounds()
         {
+            DefaultListener(Vector3.zero);
             var sound = SoundPlayer(SoundAssetUtils.CreateDynamicSoundAsset(Event("Play_Footstep"))).playingSound;
             Player.Quit();
             Assert.True(sound.isReleased);

@@ -15,6 +15,7 @@ namespace Brivatia.Tests
     {
         protected readonly List<string> errors = new List<string>();
         protected readonly List<string> logs = new List<string>();
+        readonly List<string> exceptions = new List<string>();
 
         protected PlayerTest(bool start = true)
         {
@@ -30,11 +31,12 @@ namespace Brivatia.Tests
         {
             Player.Quit();
             Application.logMessageReceived -= OnLog;
+            Assert.Empty(exceptions); // an exception logged during a test fails it; the errors that the package logs stay allowed
         }
 
         void OnLog(string message, string stackTrace, LogType type)
         {
-            (type == LogType.Log ? logs : errors).Add(message);
+            (type == LogType.Log ? logs : type == LogType.Exception ? exceptions : errors).Add(message);
         }
 
         protected static GameObject Build(string name, Vector3 position, Action<GameObject> setup = null)
@@ -53,6 +55,11 @@ namespace Brivatia.Tests
             T component = null;
             Build(name, Vector3.zero, go => setup(component = go.AddComponent<T>()));
             return component;
+        }
+
+        protected static GameObject DefaultListener(Vector3 position)
+        {
+            return Build("Listener", position, go => go.AddComponent<PositionedAudioListener>().audioListenerAsset = ListenerAsset(AudioListenerFlags.Default));
         }
 
         protected static void Frames(int count, float deltaTime = 0.1f)

@@ -107,6 +107,7 @@ namespace Brivatia.Tests
         public void TheDirectoryMapsEventsToBanksAndGivesSoundAssetsTheirBanks()
         {
             var main = new SoundBankEventDirectory.WwiseObjectDesc { id = Id("Main") };
+            SoundBankEventDirectory.UpdateEventBankMapping(); // read again: nothing may be counted twice
 
             Assert.Equal(new[] { "Main" }, SoundBankEventDirectory.eventIdsToBankIds[new SoundBankEventDirectory.WwiseObjectDesc { id = Id("Play_Footstep") }].Select(b => b.name));
             Assert.Equal(new[] { "Play_Footstep", "Play_Ambience_Loop", "Stop_Ambience_Loop" }, SoundBankEventDirectory.bankIdsToEventIds[main].Select(e => e.name));

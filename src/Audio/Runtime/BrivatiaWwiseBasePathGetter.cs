@@ -12,20 +12,25 @@ namespace Brivatia
             AkBasePathGetter.GetCustomPlatformName = GetPlatformName;
         }
 
-        static string GetPlatformName()
+        // platforms that are not mapped keep Wwise's default name
+        static void GetPlatformName(ref string platformName)
         {
             switch (Application.platform)
             {
                 case RuntimePlatform.WindowsPlayer:
                 case RuntimePlatform.WindowsEditor:
-                    return "Windows";
+                    platformName = "Windows";
+                    break;
                 case RuntimePlatform.OSXPlayer:
                 case RuntimePlatform.OSXEditor:
-                    return "Mac";
+                    platformName = "Mac";
+                    break;
                 case RuntimePlatform.Android:
-                    return "Android";
-                default:
-                    return "Linux";
+                    platformName = "Android";
+                    break;
+                case RuntimePlatform.LinuxPlayer:
+                    platformName = "Linux";
+                    break;
             }
         }
     }
