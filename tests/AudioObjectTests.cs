@@ -54,6 +54,25 @@ namespace Brivatia.Tests
         }
 
         [Fact]
+        public void AManagerDisabledAndEnabledAgainStartsWithNoObjects()
+        {
+            var go = new GameObject("Emitter");
+            var handle = AudioObjectManager.Register(go);
+            AudioObjectManager.SetContinuousPositionUpdate(handle, true);
+            AudioObjectManager.SetPositionMode(handle, AudioObjectManager.PositionMode.MultiSource);
+            var manager = AudioObjectManager.instance;
+
+            manager.enabled = false;
+            manager.enabled = true;
+            Frames(1);
+
+            Assert.False(AudioObjectManager.IsRegistered(go));
+            handle = AudioObjectManager.Register(go);
+            Assert.Equal(1, AudioObjectManager.GetRefCount(handle));
+            AudioObjectManager.SetPositionMode(handle, AudioObjectManager.PositionMode.MultiSource);
+        }
+
+        [Fact]
         public void TwoComponentsOnOneGameObjectShareOneCountedRegistration()
         {
             var go = Build("Emitter", Vector3.zero, g =>

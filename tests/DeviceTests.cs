@@ -87,5 +87,18 @@ namespace Brivatia.Tests
             enumerator.EnumerateDevices();
             Assert.Same(enumerator.defaultDevice, enumerator.currentDevice);
         }
+
+        [Fact]
+        public void AResetReturnsToTheDefaultDeviceAndTheChosenOneCanBeChosenAgain()
+        {
+            var enumerator = AudioSystem.deviceEnumerator;
+            enumerator.ChangeDevice(enumerator.enumeratedDevices[1]);
+
+            AudioSystem.ResetAudioSystem();
+            Assert.Same(enumerator.defaultDevice, enumerator.currentDevice);
+
+            enumerator.ChangeDevice(enumerator.enumeratedDevices[1]);
+            Assert.Equal(2u, AkSoundEngine.mainOutput.idDevice);
+        }
     }
 }

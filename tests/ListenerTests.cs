@@ -49,7 +49,8 @@ namespace Brivatia.Tests
         [Fact]
         public void AnOverriddenEmitterHearsOnlyItsListenerUntilItIsUnregistered()
         {
-            var main = Listener<PositionedAudioListener>("Main", ListenerAsset(AudioListenerFlags.Default));
+            var mainAsset = ListenerAsset(AudioListenerFlags.Default);
+            var main = Listener<PositionedAudioListener>("Main", mainAsset);
             var radioAsset = ListenerAsset(AudioListenerFlags.None);
             var radio = Listener<PositionedAudioListener>("Radio", radioAsset);
             var emitter = new GameObject("Emitter");
@@ -62,6 +63,9 @@ namespace Brivatia.Tests
             Assert.True(AudioListenerManager.FindListener(radioAsset, out var found) && found == radio);
             Assert.True(AudioListenerManager.FindListenerForEmitter(handle, out found) && found == radio);
             Assert.True(AudioListenerManager.FindListenerForEmitter(other, out found) && found == main);
+
+            AudioListenerManager.OverrideListenerForObject(mainAsset, handle);
+            Assert.Equal(new[] { EngineId(main) }, AkSoundEngine.GetListeners(emitter));
 
             AudioObjectManager.Unregister(ref handle);
             handle = AudioObjectManager.Register(emitter);
@@ -78,6 +82,12 @@ namespace Brivatia.Tests
             Assert.Equal(EngineId(first), AkSoundEngine.spatialAudioListener);
             Assert.DoesNotContain(EngineId(second), AkSoundEngine.GetListeners(first.gameObject));
             Assert.DoesNotContain(EngineId(first), AkSoundEngine.GetListeners(second.gameObject));
+
+            second.enabled = false;
+            Assert.Equal(EngineId(first), AkSoundEngine.spatialAudioListener);
+            Assert.Empty(errors);
+            first.enabled = false;
+            Assert.Equal(AkSoundEngine.AK_INVALID_GAME_OBJECT, AkSoundEngine.spatialAudioListener);
         }
 
         [Fact]

@@ -104,5 +104,26 @@ namespace Brivatia.Tests
             Frames(3);
             AssertHeard((0, 0), Heard());
         }
+
+        [Fact]
+        public void AnEmitterRemovedAndAddedAgainInOneFrameStaysTested()
+        {
+            Wall();
+            var handle = AudioObjectManager.FindAudioObjectHandle(emitter);
+            AudioPropagationManager.RemoveAudioObjectFromSceneTesting(handle);
+            AudioPropagationManager.AddAudioObjectToSceneTesting(handle);
+            Frames(6);
+            AssertHeard((0.8f, 0.5f), Heard());
+        }
+
+        [Fact]
+        public void AnEmitterWithoutAListenerIsNotTested()
+        {
+            listener.SetActive(false);
+            var alone = Build("Alone", Vector3.zero, go => go.AddComponent<SoundPlayer>().sound = SoundAssetUtils.CreateDynamicSoundAsset(Event("Play_Footstep")));
+            Wall();
+            Frames(2);
+            Assert.Empty(Engine(alone).obstructionAndOcclusion);
+        }
     }
 }

@@ -79,6 +79,18 @@ namespace Brivatia.Tests
         }
 
         [Fact]
+        public void AfterAResetAWaitingSoundPlaysOnceWhenItsBankLoads()
+        {
+            DefaultListener(Vector3.zero);
+            SoundPlayer(SoundAssetUtils.CreateDynamicSoundAsset(Event("Play_Footstep")));
+
+            AudioSystem.ResetAudioSystem();
+            LoadMainBank();
+
+            Assert.Single(AkSoundEngine.eventLog, entry => entry == "posted Play_Footstep on Player");
+        }
+
+        [Fact]
         public void ShutdownReleasesWaitingSounds()
         {
             DefaultListener(Vector3.zero);

@@ -93,6 +93,16 @@ namespace Brivatia.Tests
         }
 
         [Fact]
+        public void WithoutAnEnabledManagerNoBankLoadsOrIsCounted()
+        {
+            var asset = BankAsset("Main");
+            AudioDataManager.instance.enabled = false;
+
+            Assert.False(AudioDataManager.LoadBankAsync(asset).isValid);
+            Assert.Equal(0, AudioDataManager.GetRefCountForBank(asset));
+        }
+
+        [Fact]
         public void ABankWithoutItsFileIsLoggedAndNeverLoads()
         {
             var loader = Loader(BankAsset("Voice"));

@@ -14,7 +14,7 @@ namespace Brivatia
 
         public AudioDevice defaultDevice { get; private set; }
 
-        public AudioDevice currentDevice { get; private set; }
+        public AudioDevice currentDevice { get; internal set; }
 
         public event Action<AudioDevice> audioDeviceChanged;
 

@@ -187,6 +187,14 @@ namespace Brivatia
 
                 instance.enabled = false;
                 instance.enabled = true;
+
+                // the subsystems restart with the engine, then the listeners are told as at start
+                if (instance.builtInAudioSystems)
+                {
+                    instance.builtInAudioSystems.SetActive(false);
+                    instance.builtInAudioSystems.SetActive(true);
+                }
+                enableCompleted?.Invoke();
             }
         }
         
@@ -317,6 +325,7 @@ namespace Brivatia
 
             AkCallbackManager.Term();
             AkSoundEngine.Term();
+            deviceEnumerator.currentDevice = null;
         }
 
         /// <summary>

@@ -79,7 +79,9 @@ namespace Brivatia
         void OnEnable()
         {
             instance = this;
+            AudioSystem.disableStarted -= AudioSystemShuttingDown;
             AudioSystem.disableStarted += AudioSystemShuttingDown;
+            AudioDataManager.soundBankAssetLoaded -= OnSoundBankAssetLoaded;
             AudioDataManager.soundBankAssetLoaded += OnSoundBankAssetLoaded;
         }
 
@@ -141,6 +143,8 @@ namespace Brivatia
                 LogEvent(soundInstance, $"Release on Shutdown");
                 soundInstance.Release();
             }
+            soundsWaitingForBankLoad.Clear();
+            playingSounds.Clear();
                 
             AudioSystem.disableStarted -= AudioSystemShuttingDown;
             AudioDataManager.soundBankAssetLoaded -= OnSoundBankAssetLoaded;

@@ -63,6 +63,11 @@ namespace Brivatia
             if (newListener != null)
             {
                 var emitter = AudioObjectManager.GetGameObject(audioObjectHandle);
+                // a previous override stops hearing the emitter
+                if (instance.emittersToListenerOverrides.TryGetValue(audioObjectHandle, out AudioObjectHandle previousListenerHandle))
+                {
+                    AkSoundEngine.RemoveListener(emitter, AudioObjectManager.GetGameObject(previousListenerHandle));
+                }
                 // The manager doesn't discriminate between default and override listeners, it just registers both against the same object,
                 // but this means that overriding the listener will override the default.
                 // We need to remove the default listeners that were registered against this object.
@@ -199,7 +204,7 @@ namespace Brivatia
         {
             GameObject go = AudioObjectManager.GetGameObject(audioListener.audioObjectHandle);
 
-            if (IsSpatialListener(audioListener) && spatialAudioListener != null)
+            if (IsSpatialListener(audioListener) && spatialAudioListener == audioListener)
             {
                 AKRESULT err = AkSoundEngine.UnregisterSpatialAudioListener(go);
                 if (err != AKRESULT.AK_Success)
@@ -228,6 +233,7 @@ namespace Brivatia
         void OnEnable()
         {
             instance = this;
+            AudioSystem.disableStarted -= OnAudioSystemShuttingDown;
             AudioSystem.disableStarted += OnAudioSystemShuttingDown;
             AudioObjectManager.audioObjectUnregistered -= OnAudioObjectUnregistered;
             AudioObjectManager.audioObjectUnregistered += OnAudioObjectUnregistered;

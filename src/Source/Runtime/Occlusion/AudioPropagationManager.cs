@@ -138,12 +138,17 @@ namespace Brivatia
                 return;
             }
 
+            instance.sceneTestJobHandle.Complete();
+            instance.pendingAudioObjectsToRemove.Remove(audioObjectHandle.id);
+
             if (!instance.audioObjectsToSceneTest.Contains(audioObjectHandle.id))
             {
-                instance.audioObjectsToSceneTest.Add(audioObjectHandle.id);
                 AudioListenerBase closestListener;
-                AudioListenerManager.FindListenerForEmitter(audioObjectHandle, out closestListener);
-                instance.audioObjectsToListenersMap.Add(audioObjectHandle.id, closestListener.audioObjectHandle.id);
+                if (AudioListenerManager.FindListenerForEmitter(audioObjectHandle, out closestListener))
+                {
+                    instance.audioObjectsToSceneTest.Add(audioObjectHandle.id);
+                    instance.audioObjectsToListenersMap.Add(audioObjectHandle.id, closestListener.audioObjectHandle.id);
+                }
             }
         }
 
@@ -264,6 +269,8 @@ namespace Brivatia
         private void OnDisable()
         {
             instance = null;
+            OnAudioSystemShuttingDown();
+            AudioSystem.disableStarted -= OnAudioSystemShuttingDown;
         }
 
         private JobHandle ScheduleSceneTestJobs(JobHandle dependency = default)

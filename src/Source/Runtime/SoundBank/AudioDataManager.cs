@@ -137,7 +137,7 @@ namespace Brivatia
 
         public static SoundBankHandle LoadBankAsync(SoundBankAsset soundBankAsset)
         {
-            if (soundBankAsset != null)
+            if (soundBankAsset != null && isEnabled)
             {
                 if (TryFindLoadRequestForAsset(soundBankAsset, out SoundBankLoadRequest soundBankLoadRequest))
                 {
@@ -211,7 +211,7 @@ namespace Brivatia
         // Note that this is the ref count for how many loaded AudioDataManager SoundBankHandles there are, not the ref count on an actual SoundBank
         public static int GetRefCountForBank(SoundBankAsset soundBankAsset)
         {
-            if(TryFindLoadRequestForAsset(soundBankAsset, out SoundBankLoadRequest soundBankLoadRequest))
+            if(isEnabled && TryFindLoadRequestForAsset(soundBankAsset, out SoundBankLoadRequest soundBankLoadRequest))
             {
                 return soundBankLoadRequest.refCount;
             }
@@ -265,6 +265,7 @@ namespace Brivatia
         private void OnEnable()
         {
             instance = this;
+            AudioSystem.disableStarted -= OnAudioSystemShuttingDown;
             AudioSystem.disableStarted += OnAudioSystemShuttingDown;
         }
 

@@ -532,6 +532,7 @@ namespace Brivatia
 			UnityWwiseDebug.Log("AudioObjectManager OnEnable");
 			UnityWwiseDebug.Log("AudioObjectManager creating pool from settings of size " + BrivatiaAudioSettings.instance.objectPoolCount);
 
+			AudioSystem.disableStarted -= OnShuttingDownAudioSystem;
 			AudioSystem.disableStarted += OnShuttingDownAudioSystem;
 
 			audioObjectPool = new NativeArray<AudioObjectInfo>(BrivatiaAudioSettings.instance.objectPoolCount, Allocator.Persistent, NativeArrayOptions.ClearMemory);
@@ -558,6 +559,10 @@ namespace Brivatia
 			{
 				entry.Value.Dispose();
 			}
+			idsToMultiPositionArrays.Clear();
+			idsToGameObjects.Clear();
+			gameObjectInstanceIdsToAudioObjectIds.Clear();
+			continuousUpdateObjects.Clear();
 			audioObjectPositionsDoubleBuffer?.Dispose();
 			audioObjectPool.Dispose();
 
