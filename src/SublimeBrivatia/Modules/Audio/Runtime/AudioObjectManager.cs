@@ -601,10 +601,8 @@ namespace Brivatia
 				dstPositions = audioObjectPositionsDoubleBuffer.activeBuffer
 			};
 
-			var clipArray = audioObjectPositionsDoubleBuffer.activeBuffer;
-			int clipArrayLength = clipArray.Length;
 			int rowsPerIteration = 32;
-			var copyPositionsJobHandle = copyPositionsJob.Schedule(clipArrayLength, rowsPerIteration);
+			var copyPositionsJobHandle = copyPositionsJob.Schedule(audioObjectPositionsDoubleBuffer.activeBuffer.Length, rowsPerIteration);
 			copyPositionsJobHandle.Complete();
 
 			audioObjectPositionsDoubleBuffer.SwapBuffers();
