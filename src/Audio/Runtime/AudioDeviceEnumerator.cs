@@ -29,7 +29,7 @@ namespace Brivatia
                 out deviceCount, deviceDescriptions) == AKRESULT.AK_Success)
             {
                 enumeratedDevices.Clear();
-                var currentDeviceId = (uint)(currentDevice != null ? currentDevice.deviceId : 0);
+                var currentDeviceId = currentDevice != null ? currentDevice.deviceId : 0;
                 currentDevice = null;
 
                 for (int deviceIndex = 0; deviceIndex < deviceCount; deviceIndex++)
